@@ -18,11 +18,13 @@ namespace InterviewCopilot.UpdateHelper.Tests
         private readonly string _root = Path.Combine(Path.GetTempPath(), "helper-jobs-" + Guid.NewGuid().ToString("N"));
         private readonly string _install;
         private readonly string _installer;
+        private readonly string _logs;
 
         public UpdateJobTests()
         {
             _install = Path.Combine(_root, "install");
             _installer = Path.Combine(_root, "package", "Setup.exe");
+            _logs = Path.Combine(_root, "data", "Interview Copilot", "logs");
             CopyApplication("1.0.0", _install);
             CopyApplication("1.2.0", Path.GetDirectoryName(_installer));
             File.Copy(Path.Combine(StandIns, "setup", "Setup.exe"), _installer);
@@ -89,11 +91,7 @@ namespace InterviewCopilot.UpdateHelper.Tests
 
         private string Log
         {
-            get
-            {
-                string logs = Path.Combine(_root, "data", "Interview Copilot", "logs");
-                return File.ReadAllText(Directory.GetFiles(logs, "update-*.log").Single(f => !f.EndsWith(".setup.log")));
-            }
+            get { return File.ReadAllText(Directory.GetFiles(_logs, "update-*.log").Single(f => !f.EndsWith(".setup.log"))); }
         }
 
         /// <summary>The versions that the restarted application wrote, waiting a while for it.</summary>
@@ -119,7 +117,7 @@ namespace InterviewCopilot.UpdateHelper.Tests
             Assert.Equal(0, Run(Args(ExitedPid())));
             Assert.Equal("1.2.0.0", InstalledVersion("InterviewCopilot.exe"));
             Assert.Equal("1.2.0.0", InstalledVersion("InterviewCopilot.dll"));
-            Assert.Contains(_install, File.ReadAllText(Directory.GetFiles(Path.Combine(_root, "data", "Interview Copilot", "logs"), "*.setup.log").Single()));
+            Assert.Contains(_install, File.ReadAllText(Directory.GetFiles(_logs, "*.setup.log").Single()));
             Assert.Equal(new[] { "1.2.0.0" }, Restarts());
             Assert.False(File.Exists(_installer));
             string[] stages = Log.Split('\n').Where(l => l.Length > 0).Select(l => l.Split(' ')[1]).Distinct().ToArray();
@@ -152,7 +150,7 @@ namespace InterviewCopilot.UpdateHelper.Tests
             Assert.Equal(1, Run(Args(ExitedPid()).Concat(new[] { "--ready-event", name }).ToArray()));
             Assert.Contains("stage=ready update_failed", Log);
             Assert.DoesNotContain("native_ready_signaled", Log);
-            File.Delete(Directory.GetFiles(Path.Combine(_root, "data", "Interview Copilot", "logs")).Single());
+            File.Delete(Directory.GetFiles(_logs).Single());
 
             // Named events are per process under Mono, so the helper runs in this process.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "data"));
